@@ -395,6 +395,14 @@ namespace IsolineEditing
             get { return showSeedPoints; }
             set { showSeedPoints = value; }
         }
+        /// <summary>
+        /// The field of the last solve, one value per vertex; null before Start.
+        /// </summary>
+        [Browsable(false)]
+        public double[] HarmonicField
+        {
+            get { return harmonicField; }
+        }
         // isoline graph
         List<List<Isoline>> isolineLists = new List<List<Isoline>>();
         // full isoline list
