@@ -1512,14 +1512,15 @@ namespace IsolineEditing
                 else
                 {
                     // Without UseAtb, B is already A'b: W*W at each source column and 0 elsewhere,
-                    // because sinks target zero.
-                    foreach (int v in sourceVertices)
-                    {
-                        sparseSolver.SetCoef_B(v, 0, 1.0 * ConstantWeight * ConstantWeight);
-                    }
+                    // because sinks target zero. The previous sources are cleared first, so a
+                    // source kept from the previous set ends at W*W.
                     foreach (int v in prevSourceVertices)
                     {
                         sparseSolver.SetCoef_B(v, 0, 0);
+                    }
+                    foreach (int v in sourceVertices)
+                    {
+                        sparseSolver.SetCoef_B(v, 0, 1.0 * ConstantWeight * ConstantWeight);
                     }
                 }
                 
