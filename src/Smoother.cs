@@ -3517,6 +3517,7 @@ namespace IsolineEditing
             curvaturer = new CurvatureFlow(mesh);
             faceNormalLayers.Clear();
             vertexPosLayers.Clear();
+            areaLayers.Clear();
 
             Win32.HiPerfTimer timer = new Win32.HiPerfTimer();
             timer.Start();
