@@ -1178,9 +1178,9 @@ namespace IsolineEditing
         }
 
         /// <summary>
-        /// Picks for each vertex an isoline among those crossing its faces and records its radius
-        /// in occupiedr. The distinct chosen isolines become sampleIsoList. Vertices that no
-        /// isoline reaches keep occupied -1 and radius 0.
+        /// Picks for each vertex the isoline of smallest radius among those crossing its faces and
+        /// records its radius in occupiedr. The distinct chosen isolines become sampleIsoList.
+        /// Vertices that no isoline reaches keep occupied -1 and radius 0.
         /// </summary>
         private void FilterIsolines()
         {
@@ -1212,6 +1212,7 @@ namespace IsolineEditing
                 {
                     if (c[v] > rrr)
                     {
+                        c[v] = rrr;
                         count[v] = iso;
                         occupiedr[v] = iso.radii;
                         // At this stage occupied holds an index into fullIsoList.
@@ -1298,7 +1299,7 @@ namespace IsolineEditing
                                 {
                                     if (-1 != occupied[path[tempIndex]])
                                     {
-                                        rAssign = occupied[path[tempIndex]];
+                                        rAssign = path[tempIndex];
                                         break;
                                     }
                                     cVertex.Add(path[tempIndex]);
@@ -1318,7 +1319,7 @@ namespace IsolineEditing
                                     }
                                     else
                                     {
-                                        occupied[c] = rAssign;
+                                        occupied[c] = occupied[rAssign];
                                         occupiedr[c] = occupiedr[rAssign];
                                     }
 
