@@ -78,12 +78,12 @@ namespace IsolineEditing
             side.Panel2.Controls.Add(output);
             SplitContainer split = new SplitContainer();
             split.Dock = DockStyle.Fill;
-            split.SplitterDistance = 700;
             split.Panel1.Controls.Add(view);
             split.Panel2.Controls.Add(side);
 
             Controls.Add(split);
             Controls.Add(menu);
+            Load += delegate { split.SplitterDistance = split.Width - 380; };
             MainMenuStrip = menu;
             Program.Output = output;
         }
