@@ -4,12 +4,12 @@ using System.Drawing;
 namespace IsolineEditing
 {
     /// <summary>
-    /// Colours the tools draw with. ColorMall holds 42 distinct colours, indexed by seed, anchor
-    /// or group number.
+    /// Colours the tools draw with. ColorMall is indexed by seed, anchor or group number (groups
+    /// modulo 42); a selection easily flags more vertices than that, so it holds 256 colours.
     /// </summary>
     public class DisplayProperty
     {
-        public Color[] ColorMall = new Color[42];
+        public Color[] ColorMall = new Color[256];
         public Color MeshColor = Color.FromArgb(16, 160, 255);
         public Color PointColor = Color.Red;
 

@@ -159,8 +159,15 @@ namespace IsolineEditing
 
         public override void glDraw()
         {
-            if (Display != null)
-                Display();
+            try
+            {
+                if (Display != null)
+                    Display();
+            }
+            catch (Exception ex)
+            {
+                Program.PrintText("Display failed: " + ex.Message);
+            }
         }
     }
 }
