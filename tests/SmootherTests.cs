@@ -8,25 +8,12 @@ using Xunit;
 namespace IsolineEditing.Tests
 {
     /// <summary>
-    /// Smoothing a sphere with noise added by the smoother itself, with the clean sphere as the
-    /// reference mesh.
+    /// Smoothing a sphere with noise along its radii, with the clean sphere as the reference mesh.
     /// </summary>
     public class SmootherTests
     {
         private static readonly string clean = TestMeshes.Sphere(3, 1.0);
-        private static readonly string noisy = MakeNoisy();
-
-        private static string MakeNoisy()
-        {
-            using (MainForm form = TestMeshes.Open(clean))
-            {
-                TestMeshes.Click(form, "Tools", "Smoother");
-                TestMeshes.Click(form, "Operations", "Add Gaussian noise");
-                string path = Path.GetTempFileName();
-                form.SaveMesh(path);
-                return path;
-            }
-        }
+        private static readonly string noisy = TestMeshes.NoisySphere(3);
 
         private static MainForm NoisyWithReference(Smoother.SmoothOption.SmoothMethod method)
         {
@@ -109,18 +96,26 @@ namespace IsolineEditing.Tests
                 Mesh mesh = form.Mesh;
                 double[] before = (double[])mesh.VertexPos.Clone();
                 double[] normals = (double[])mesh.VertexNormal.Clone();
+                double edges = 0;
+                for (int f = 0; f < mesh.FaceCount; f++)
+                    for (int k = 0; k < 3; k++)
+                        edges += (new Vector3d(before, mesh.FaceIndex[f * 3 + k] * 3) - new Vector3d(before, mesh.FaceIndex[f * 3 + (k + 1) % 3] * 3)).Length();
+                double sigma = 0.1 * edges / (3 * mesh.FaceCount);
                 TestMeshes.Click(form, "Tools", "Smoother");
                 TestMeshes.Click(form, "Operations", "Add Gaussian noise");
                 int moved = 0;
+                double squares = 0;
                 for (int v = 0; v < mesh.VertexCount; v++)
                 {
                     Vector3d d = new Vector3d(mesh.VertexPos, v * 3) - new Vector3d(before, v * 3);
                     Vector3d n = new Vector3d(normals, v * 3);
                     Assert.True((d - n * d.Dot(n)).Length() < 1e-12);
-                    if (d.Length() > 1e-6)
+                    squares += d.Dot(d);
+                    if (d.Length() > 0.01 * sigma)
                         moved++;
                 }
-                Assert.Equal(mesh.VertexCount, moved);
+                Assert.True(moved > 0.95 * mesh.VertexCount);
+                Assert.InRange(Math.Sqrt(squares / mesh.VertexCount), 0.8 * sigma, 1.2 * sigma);
             }
         }
 

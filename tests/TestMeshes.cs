@@ -78,6 +78,22 @@ namespace IsolineEditing.Tests
         }
 
         /// <summary>
+        /// A unit sphere with each vertex moved along its radius by a normal-distributed amount of
+        /// standard deviation 0.015 (a tenth of the edge length at 3 subdivisions), from a fixed
+        /// seed.
+        /// </summary>
+        public static string NoisySphere(int subdivisions)
+        {
+            Random random = new Random(1);
+            return Write(subdivisions, v =>
+            {
+                double noise = Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+                double r = 1 + 0.015 * noise;
+                return new[] { v[0] * r, v[1] * r, v[2] * r };
+            });
+        }
+
+        /// <summary>
         /// A bar along x: the unit sphere, turned so that no ring of its vertices lies in a plane
         /// x = const, stretched to half-length 3 with half-widths 0.5.
         /// </summary>
