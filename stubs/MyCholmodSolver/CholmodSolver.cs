@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using CSparse;
-using CSparse.Double;
 using CSparse.Double.Factorization;
 using CSparse.Factorization;
 using CSparse.Storage;
