@@ -28,27 +28,14 @@ namespace IsolineEditing
         }
 
         /// <summary>
-        /// Takes the normals of the current positions: face normals by winding, vertex normals as
-        /// the area-weighted mean of their faces'.
+        /// Takes the normals of the current positions (Mesh.ComputeNormals): face normals by
+        /// winding, vertex normals as the area-weighted mean of their faces'.
         /// </summary>
         public void Initialize()
         {
-            int n = mesh.VertexCount, m = mesh.FaceCount;
-            faceNormal = new double[m * 3];
-            vertexNormal = new double[n * 3];
-            for (int f = 0; f < m; f++)
-            {
-                Vector3d p0 = Position(mesh.FaceIndex[f * 3]);
-                Vector3d cross = (Position(mesh.FaceIndex[f * 3 + 1]) - p0).Cross(Position(mesh.FaceIndex[f * 3 + 2]) - p0);
-                Store(faceNormal, f, cross.Normalize());
-                for (int k = 0; k < 3; k++)
-                {
-                    int v = mesh.FaceIndex[f * 3 + k];
-                    Store(vertexNormal, v, new Vector3d(vertexNormal, v * 3) + cross);
-                }
-            }
-            for (int v = 0; v < n; v++)
-                Store(vertexNormal, v, new Vector3d(vertexNormal, v * 3).Normalize());
+            mesh.ComputeNormals();
+            faceNormal = (double[])mesh.FaceNormal.Clone();
+            vertexNormal = (double[])mesh.VertexNormal.Clone();
         }
 
         public void ObtainPerVertexPCurAndDirs()
@@ -151,13 +138,6 @@ namespace IsolineEditing
         private Vector3d Position(int v)
         {
             return new Vector3d(mesh.VertexPos, v * 3);
-        }
-
-        private static void Store(double[] a, int index, Vector3d v)
-        {
-            a[index * 3] = v.x;
-            a[index * 3 + 1] = v.y;
-            a[index * 3 + 2] = v.z;
         }
     }
 }
