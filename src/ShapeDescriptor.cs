@@ -588,7 +588,8 @@ namespace IsolineEditing
             anchorColor=new int[featurePoints.Count];
             for (int i = 0; i < featurePoints.Count; ++i)
                 anchorColor[i] = 0;
-            // Restores the original positions; the shrunk positions are not kept.
+            // Keeps the shrunk positions in distortPosition, then restores the original positions.
+            distortPosition = (mesh.VertexPos.Clone() as double[]);
             mesh.VertexPos = (originalPos.Clone() as double[]);
             mesh.ComputeFaceNormal();
             mesh.ComputeVertexNormal();

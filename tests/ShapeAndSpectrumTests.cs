@@ -59,6 +59,18 @@ namespace IsolineEditing.Tests
                         for (int k = 0; k < 3; k++)
                             Assert.True(radius[mesh.FaceIndex[(int)Field(face, "index") * 3 + k]] <= r);
                 }
+
+                // Solve keeps the mesh of its last solve, in which the feature points stay pinned,
+                // and the two display switches go back and forth between it and the original.
+                TestMeshes.SetInGrid(form, "Tool", "DisplayShrinkedMesh", true);
+                double[] shrunk = (double[])mesh.VertexPos.Clone();
+                Assert.NotEqual(original, shrunk);
+                foreach (int v in features)
+                    Assert.True((new Vector3d(shrunk, v * 3) - new Vector3d(original, v * 3)).Length() < 1e-3);
+                TestMeshes.SetInGrid(form, "Tool", "DisplayOriginalMesh", true);
+                Assert.Equal(original, mesh.VertexPos);
+                TestMeshes.SetInGrid(form, "Tool", "DisplayOriginalMesh", false);
+                Assert.Equal(shrunk, mesh.VertexPos);
             }
         }
 
