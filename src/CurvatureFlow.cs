@@ -95,23 +95,19 @@ namespace IsolineEditing
             t1 = t1.Normalize();
             Vector3d t2 = normal.Cross(t1);
 
-            // Normal equations of the 3 unknowns a, b, c.
-            double[,] m = new double[3, 3];
-            double[] r = new double[3];
+            // Normal equations m (a, b, c) = r of the 3 unknowns.
+            Matrix3d m = new Matrix3d();
+            Vector3d r = new Vector3d();
             for (int k = 0; k < from.Count; k++)
             {
                 Vector3d e = Position(to[k]) - Position(from[k]);
                 Vector3d dn = new Vector3d(vertexNormal, to[k] * 3) - new Vector3d(vertexNormal, from[k] * 3);
                 double eu = e.Dot(t1), ev = e.Dot(t2);
                 // Rows (eu, ev, 0) -> dn·t1 and (0, eu, ev) -> dn·t2.
-                AddRow(m, r, eu, ev, 0, dn.Dot(t1));
-                AddRow(m, r, 0, eu, ev, dn.Dot(t2));
+                AddRow(m, ref r, new Vector3d(eu, ev, 0), dn.Dot(t1));
+                AddRow(m, ref r, new Vector3d(0, eu, ev), dn.Dot(t2));
             }
-            Matrix3d normalMatrix = new Matrix3d();
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    normalMatrix[i, j] = m[i, j];
-            Vector3d abc = normalMatrix.InverseSVD() * new Vector3d(r[0], r[1], r[2]);
+            Vector3d abc = m.InverseSVD() * r;
             double a = abc.x, b = abc.y, c = abc.z;
 
             double mean = (a + c) / 2;
@@ -124,15 +120,12 @@ namespace IsolineEditing
             dir2 = normal.Cross(dir1);
         }
 
-        private static void AddRow(double[,] m, double[] r, double x0, double x1, double x2, double target)
+        private static void AddRow(Matrix3d m, ref Vector3d r, Vector3d row, double target)
         {
-            double[] row = { x0, x1, x2 };
             for (int i = 0; i < 3; i++)
-            {
                 for (int j = 0; j < 3; j++)
                     m[i, j] += row[i] * row[j];
-                r[i] += row[i] * target;
-            }
+            r += row * target;
         }
 
         private Vector3d Position(int v)
