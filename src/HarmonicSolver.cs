@@ -163,7 +163,7 @@ namespace IsolineEditing
             switch (opt.FieldType)
             {
             case Option.EnumFieldType.Stochastic:
-                ApplyHarmonicSolver_Taucs();
+                ApplyStochasticSolver();
                 ObtainIsolines();
                 break;
             case Option.EnumFieldType.Harmonic:
@@ -606,6 +606,8 @@ namespace IsolineEditing
             {
                 Solve(solver, px, pb);
             }
+            if (solver != null)
+                FreeSolver(solver);
             // Negative values from the least-squares solve are clamped, so the field stays
             // non-negative.
             for (int i = 0; i < faceCount; i++)
@@ -876,6 +878,8 @@ namespace IsolineEditing
             {
                 Solve(solver, x, b);
             }
+            if (solver != null)
+                FreeSolver(solver);
 
             // The least-squares solution can dip slightly below zero. Clamping keeps the field
             // non-negative for colouring and isoline extraction.
@@ -1256,19 +1260,19 @@ namespace IsolineEditing
 						{
                         case 0:
                             {
-                                oq = pj * (faceRecord.ratio1) + pi * (1 - faceRecord.ratio1);
+                                oq = pj * (faceRecord.ratio2) + pi * (1 - faceRecord.ratio2);
                                 q = pj2 * (faceRecord.ratio2) + pi2 * (1 - faceRecord.ratio2);
                             }
 							break;
 						case 1:
                             {
-                                oq = pk * (faceRecord.ratio1) + pj * (1 - faceRecord.ratio1);
+                                oq = pk * (faceRecord.ratio2) + pj * (1 - faceRecord.ratio2);
                                 q = pk2 * (faceRecord.ratio2) + pj2 * (1 - faceRecord.ratio2);
                             }
 							break;
 						case 2:
                             {
-                                oq = pi * (faceRecord.ratio1) + pk * (1 - faceRecord.ratio1);
+                                oq = pi * (faceRecord.ratio2) + pk * (1 - faceRecord.ratio2);
                                 q = pi2 * (faceRecord.ratio2) + pk2 * (1 - faceRecord.ratio2);
                             }
 							break;
@@ -1308,6 +1312,7 @@ namespace IsolineEditing
 				List<List<FaceRecord>> groups = new List<List<FaceRecord>>();
 				int startIdx = 0;
 				bool done = records[i].Length == 0;
+				int tag = 0;
 				for (int k = 0; k < this.mesh.FaceCount; k++)
 				{
 					// visited is reset for each level, because the same face can carry records at
@@ -1319,7 +1324,6 @@ namespace IsolineEditing
 					List<FaceRecord> group = new List<FaceRecord>();
 					FaceRecord faceRecord = records[i][startIdx];
 					int faceIdx = faceRecord.index;
-					int tag = 0;
 					visited[faceIdx] = true;
 					faceRecord.boundaryTag = tag;
 					Stack<int> stack = new Stack<int>();

@@ -19,6 +19,7 @@ namespace IsolineEditing.Tests
             TestMeshes.SelectByX(form, -10, -2.4, 1);
             TestMeshes.SelectByX(form, 2.4, 10, 2);
             TestMeshes.Click(form, "Tools", "Harmonic field");
+            TestMeshes.SetInGrid(form, "Options", "FieldType", HarmonicSolver.Option.EnumFieldType.Harmonic);
             TestMeshes.Click(form, "Operations", "Start");
             TestMeshes.Click(form, "Tools", "Deformer");
             TestMeshes.SetInGrid(form, "Tool", "DeformMethod", method);

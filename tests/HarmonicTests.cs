@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using MyGeometry;
 using Xunit;
 
@@ -63,12 +64,37 @@ namespace IsolineEditing.Tests
         }
 
         [Fact]
-        public void StochasticStartSolvesTheFieldThroughTheNativeSolver()
+        public void StochasticStartBuildsAFieldPerSeedThroughTheNativeSolver()
         {
-            using (MainForm form = BarWithSourceAndSink())
+            using (MainForm form = TestMeshes.Open(TestMeshes.Bar(3)))
             {
-                double[] field = Start(form, HarmonicSolver.Option.EnumFieldType.Stochastic, false);
-                AssertFieldBetweenSourceAndSink(form.Mesh, field);
+                // The vertex at each end of the bar, flagged in a small rectangle: each is a seed.
+                Mesh mesh = form.Mesh;
+                int left = 0, right = 0;
+                for (int v = 0; v < mesh.VertexCount; v++)
+                {
+                    if (mesh.VertexPos[v * 3] < mesh.VertexPos[left * 3])
+                        left = v;
+                    if (mesh.VertexPos[v * 3] > mesh.VertexPos[right * 3])
+                        right = v;
+                }
+                foreach (int v in new[] { left, right })
+                {
+                    Point p = Point.Round(form.View.Project(v));
+                    form.View.SelectRectangle(new Point(p.X - 1, p.Y - 1), new Point(p.X + 1, p.Y + 1), (byte)(v == left ? 1 : 2));
+                }
+                TestMeshes.Click(form, "Tools", "Harmonic field");
+                HarmonicSolver solver = (HarmonicSolver)form.Tool;
+                TestMeshes.Click(form, "Operations", "Start");
+
+                // Seeds follow the vertex order. Each field is 1 at its seed's face and 0 at the
+                // other seeds' faces, so the shown field moves from one end to the other.
+                Assert.True(left < right);
+                double[] first = (double[])solver.HarmonicField.Clone();
+                solver.StochasticIndex = 1;
+                double[] second = solver.HarmonicField;
+                Assert.True(first[left] > 0.9 && first[right] < 0.1);
+                Assert.True(second[left] < 0.1 && second[right] > 0.3);
             }
         }
 
