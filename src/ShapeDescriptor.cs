@@ -503,11 +503,15 @@ namespace IsolineEditing
             ccsA = new CCSMatrix(A);
             // A^T A is rebuilt and refactored after every change to A.
             ccsATA = MultiplyATA(ccsA);
+            // A factor kept from an earlier Solve's ObtainHarmonic is freed first.
+            if (solver != null)
+                FreeSolver(solver);
             solver = Factorization(ccsATA);
             LinearSolve();
 
             if (solver != null)
                 FreeSolver(solver);
+            solver = null;
             #endregion
 
 
@@ -579,6 +583,7 @@ namespace IsolineEditing
 
                 if (solver != null)
                     FreeSolver(solver);
+                solver = null;
                 Thread.Sleep(0);
             }
             #endregion
@@ -655,9 +660,8 @@ namespace IsolineEditing
         private double[] AssignUniformIsovalues(double min, double max, int steps)
         {
             // Returns the steps - 1 interior values, without min and max. Example: min 0, max 5
-            // and steps 5 give 1, 2, 3, 4. steps of 1 gives an empty array, and steps below 1
-            // makes the length negative.
-            double[] isovalue = new double[steps - 1];
+            // and steps 5 give 1, 2, 3, 4. steps of 1 or below gives an empty array.
+            double[] isovalue = new double[Math.Max(steps - 1, 0)];
             double range = (max - min) / (steps);
             for (int i = 0; i < steps - 1; ++i)
                 isovalue[i] = range * (i + 1) + min;
@@ -862,6 +866,7 @@ namespace IsolineEditing
                 {
                     List<List<FaceRecord>> isolines_ = new List<List<FaceRecord>>();
                     int initial = 0;
+                    int tag = 0;
                     bool complete = false;
                     for (int fi = 0; fi < mesh.FaceCount; ++fi)
                         flags[fi] = false;
@@ -872,7 +877,6 @@ namespace IsolineEditing
                         FaceRecord tr = records[i][initial];
 
                         int initialFaceID = tr.index;
-                        int tag = 0;
 
                         //mark
                         flags[initialFaceID] = true;
@@ -1007,7 +1011,8 @@ namespace IsolineEditing
         /// <summary>
         /// BFS over vertex adjacency, so the path has the fewest edges rather than the shortest
         /// length. Stops when target is first seen as a neighbour. path[0] is target and the last
-        /// entry is source; an unreachable target yields a single-entry array.
+        /// entry is source; an unreachable target, or target equal to source, yields a
+        /// single-entry array.
         /// </summary>
         private int[] SingleSourceShortestPath(int source, int target)
         {
@@ -1026,7 +1031,7 @@ namespace IsolineEditing
 
             Queue<int> Q = new Queue<int>();
             Q.Enqueue(sp);
-            bool find = false;
+            bool find = source == target;
             visited[sp] = true;
 
             while (0 < Q.Count && !find)
@@ -1361,9 +1366,10 @@ namespace IsolineEditing
                     }
                 }
             }
-            // Scale factor taken from the radius entries of all descriptors. The last (length)
+            // Scale factor: the mean of the radius entries of all descriptors. The last (length)
             // entry is left out of both the factor and the scaling below.
             double count1 = 0;
+            int nEntries = 0;
 
             for (int i = 0; i < nAnchor; ++i)
             {
@@ -1375,11 +1381,10 @@ namespace IsolineEditing
                     {
                         count1 += anchors[i].descriptor[j][k];
                     }
-                    count1 /= len;
+                    nEntries += len;
                 }
-                count1 /= nPaths;
             }
-            count1 /= nAnchor;
+            count1 /= nEntries;
 
             for (int i = 0; i < nAnchor; ++i)
             {

@@ -37,6 +37,8 @@ namespace IsolineEditing.Tests
                 }
                 double[][][] profiles = descriptor.Descriptor();
                 Assert.Equal(features.Count, profiles.Length);
+                // The radii (all but the last, length entry) are scaled by their mean.
+                double radii = 0;
                 foreach (double[][] anchor in profiles)
                 {
                     Assert.Equal(features.Count - 1, anchor.Length);
@@ -45,8 +47,11 @@ namespace IsolineEditing.Tests
                         Assert.Equal(21, profile.Length);
                         foreach (double value in profile)
                             Assert.True(value > 0 && !double.IsInfinity(value));
+                        for (int k = 0; k < 20; k++)
+                            radii += profile[k];
                     }
                 }
+                Assert.Equal(1, radii / (features.Count * (features.Count - 1) * 20), 9);
                 Assert.Equal(original, mesh.VertexPos);
                 form.View.glDraw();
 
@@ -71,6 +76,31 @@ namespace IsolineEditing.Tests
                 Assert.Equal(original, mesh.VertexPos);
                 TestMeshes.SetInGrid(form, "Tool", "DisplayOriginalMesh", false);
                 Assert.Equal(shrunk, mesh.VertexPos);
+            }
+        }
+
+        [Fact]
+        public void ASingleFeaturePointGivesOneAnchorWithoutProfiles()
+        {
+            using (MainForm form = TestMeshes.Open(TestMeshes.Body(3)))
+            {
+                TestMeshes.Click(form, "Tools", "Shape descriptor");
+                TestMeshes.SetInGrid(form, "Tool", "FeatureNumber", 1);
+                TestMeshes.Click(form, "Operations", "Solve");
+                Assert.DoesNotContain("failed", Program.Output.Text);
+                ShapeDescriptor descriptor = (ShapeDescriptor)form.Tool;
+                double[][][] profiles = descriptor.Descriptor();
+                Assert.Single(profiles);
+                Assert.Empty(profiles[0]);
+
+                // A second Solve adds its points to the first one's, here meeting the same tip
+                // again: the path from an anchor to itself is that vertex alone.
+                TestMeshes.SetInGrid(form, "Tool", "FeatureNumber", 10);
+                TestMeshes.Click(form, "Operations", "Solve");
+                Assert.DoesNotContain("failed", Program.Output.Text);
+                List<int> features = (List<int>)Field(descriptor, "featurePoints");
+                Assert.Contains(features[0], features.GetRange(1, features.Count - 1));
+                Assert.Equal(features.Count, descriptor.Descriptor().Length);
             }
         }
 
