@@ -253,15 +253,15 @@ namespace IsolineEditing
                         switch (record.e2)
                         {
                             case 0:
-                                q_ = vb_ * record.ratio1 + va_ * (1d - record.ratio1);
+                                q_ = vb_ * record.ratio2 + va_ * (1d - record.ratio2);
                                 q = vb__ * record.ratio2 + va__ * (1d - record.ratio2);
                                 break;
                             case 1:
-                                q_ = vc_ * record.ratio1 + vb_ * (1d - record.ratio1);
+                                q_ = vc_ * record.ratio2 + vb_ * (1d - record.ratio2);
                                 q = vc__ * record.ratio2 + vb__ * (1d - record.ratio2);
                                 break;
                             case 2:
-                                q_ = va_ * record.ratio1 + vc_ * (1d - record.ratio1);
+                                q_ = va_ * record.ratio2 + vc_ * (1d - record.ratio2);
                                 q = va__ * record.ratio2 + vc__ * (1d - record.ratio2);
                                 break;
                         }
@@ -330,12 +330,12 @@ namespace IsolineEditing
                         selectedFaces[i1] = false;
                     }
 
+                    int boundaryId = 0;
                     while (exit == false)
                     {
                         List<FaceRecord> curRecords = new List<FaceRecord>();
                         FaceRecord iniRecord = records[i][seedCur];
                         int seed = iniRecord.index;
-                        int boundaryId = 0;
                         selectedFaces[seed] = true;
                         iniRecord.boundaryTag = boundaryId;
                         Stack<int> iterField = new Stack<int>();
