@@ -60,8 +60,8 @@ namespace IsolineEditing
         /// </summary>
         private double[] originalPos;
         /// <summary>
-        /// Last result of the bilateral and Laplacian methods, shown when DisplayOriginalMesh is
-        /// off.
+        /// Last result of Process, ReSolve and the bilateral and Laplacian methods (the starting
+        /// positions before any), shown when DisplayOriginalMesh is off.
         /// </summary>
         private double[] collapsePos;
         /// <summary>
@@ -128,6 +128,7 @@ namespace IsolineEditing
             vcolor = new double[3 * m.VertexCount];
             tcolor = new double[3 * m.FaceCount];
             originalPos = mesh.VertexPos.Clone() as double[];
+            collapsePos = mesh.VertexPos.Clone() as double[];
             origvnormals = mesh.VertexNormal.Clone() as double[];
             origfnormals = mesh.FaceNormal.Clone() as double[];
             prevvNormals = mesh.VertexNormal.Clone() as double[];
@@ -1444,9 +1445,10 @@ namespace IsolineEditing
                 int v2 = mesh.FaceIndex[k+2];
 
                 // obtain three triangles which surround other vertices
-                int t0 = -1, t1 = -1, t2 = -1;
+                int t0 = i, t1 = i, t2 = i;
                 // As in AnisotropicMCV, t0 is the face across v1–v2, t1 across v0–v2 and t2 across
-                // v0–v1. Each md pairs an edge with the neighbour across it.
+                // v0–v1. Each md pairs an edge with the neighbour across it; a boundary edge has
+                // none, keeps the face itself and gives 0.
                 foreach (int j in mesh.AdjFF[i])
                 {
                     int p = 3 * j;
@@ -1469,9 +1471,10 @@ namespace IsolineEditing
                 double dist1 = (pos_v0 - pos_v2).Length();
                 double dist2 = (pos_v1 - pos_v2).Length();
 
-                double md0 = 2 * dist0 * Math.Sin( 0.5 * Math.Acos(n0.Dot(n3)));
-                double md1 = 2 * dist1 * Math.Sin( 0.5 * Math.Acos(n0.Dot(n2)));
-                double md2 = 2 * dist2 * Math.Sin( 0.5 * Math.Acos(n0.Dot(n1)));
+                // A dot product of unit normals can round just past 1, where Acos is NaN.
+                double md0 = 2 * dist0 * Math.Sin( 0.5 * Math.Acos(Math.Min(1, n0.Dot(n3))));
+                double md1 = 2 * dist1 * Math.Sin( 0.5 * Math.Acos(Math.Min(1, n0.Dot(n2))));
+                double md2 = 2 * dist2 * Math.Sin( 0.5 * Math.Acos(Math.Min(1, n0.Dot(n1))));
                 weights[i] += (md0 + md2 + md1)/3/(dist0+dist1+dist2);
             }
             return weights;
@@ -2686,9 +2689,9 @@ namespace IsolineEditing
         }
 
         /// <summary>
-        /// Switches between the constructor snapshot and collapsePos, the last result stored by the
-        /// bilateral and Laplacian methods. Either way, face normals are recomputed and vertex
-        /// normals reset to the starting ones.
+        /// Switches between the constructor snapshot and collapsePos, the last result stored by
+        /// Process, ReSolve and the bilateral and Laplacian methods. Either way, face normals are
+        /// recomputed and vertex normals reset to the starting ones.
         /// </summary>
         public bool DisplayOriginalMesh
         { get { return displayOriginalMesh; } 
@@ -2725,7 +2728,7 @@ namespace IsolineEditing
                     double weight = Math.Exp(-delta * delta / 2.0);
                     temp[i] += weight * vnj;
                 }
-                temp[i].Normalize();
+                temp[i] = temp[i].Normalize();
             }
 
             for (int i = 0; i < V; i++)
@@ -3305,7 +3308,7 @@ namespace IsolineEditing
         /// </summary>
         public void VErrorAccess(StreamWriter sw)
         {
-            if (ref_mesh != null && ref_mesh.VertexPos.Length != mesh.VertexPos.Length)
+            if (ref_mesh == null || ref_mesh.VertexPos.Length != mesh.VertexPos.Length)
                 throw new Exception();
             int outputLayers = vertexPosLayers.Count;
             for (int i = 0; i < outputLayers; i++)
@@ -3452,7 +3455,7 @@ namespace IsolineEditing
         /// </summary>
         public void MSAE(StreamWriter sw)
         {
-            if (ref_mesh!=null &&  ref_mesh.FaceCount != mesh.FaceCount)
+            if (ref_mesh == null || ref_mesh.FaceCount != mesh.FaceCount)
                 throw new Exception();
             int outputLayers = faceNormalLayers.Count;
             for (int i = 0; i < outputLayers; i++)
@@ -3478,7 +3481,7 @@ namespace IsolineEditing
 
         public void NErrorAccess()
         {
-            if (ref_mesh!=null && ref_mesh.FaceCount != mesh.FaceCount)
+            if (ref_mesh == null || ref_mesh.FaceCount != mesh.FaceCount)
                 throw new Exception();
             int outputLayers = faceNormalLayers.Count;
             for (int i = 0; i < outputLayers; i++)
@@ -3537,19 +3540,22 @@ namespace IsolineEditing
             timer.Stop();
             Program.PrintText("CPU time: " + timer.Duration.ToString() + "\n");
             RecalcVNormals();
+            collapsePos = mesh.VertexPos.Clone() as double[];
         }
 
         /// <summary>
-        /// Starts from the starting positions and face normals and repeats the normal bilateral
-        /// method only.
+        /// Starts from the starting positions, their face centroids and the starting face normals,
+        /// and repeats the normal bilateral method only.
         /// </summary>
         public void ReSolve()
         {
             mesh.FaceNormal = origfnormals.Clone() as double[];
             mesh.VertexPos = originalPos.Clone() as double[];
+            mesh.ComputeDualPosition();
             IterativeNBilateral();
             mesh.ComputeFaceNormal();
             RecalcVNormals();
+            collapsePos = mesh.VertexPos.Clone() as double[];
         }
 
         public void UpdateGC(double times)

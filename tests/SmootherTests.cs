@@ -85,6 +85,43 @@ namespace IsolineEditing.Tests
                         Assert.True(errorAfter < 0.6 * errorBefore, errorBefore + " -> " + errorAfter);
                         break;
                 }
+                // The grid's switch shows the starting mesh and then the result again.
+                double[] result = (double[])mesh.VertexPos.Clone();
+                TestMeshes.SetInGrid(form, "Tool", "DisplayOriginalMesh", true);
+                Assert.Equal(before, mesh.VertexPos);
+                TestMeshes.SetInGrid(form, "Tool", "DisplayOriginalMesh", false);
+                Assert.Equal(result, mesh.VertexPos);
+            }
+        }
+
+        [Fact]
+        public void ReSolveStartsFromTheStartingMeshAfterASmoothingRun()
+        {
+            using (MainForm form = NoisyWithReference(Smoother.SmoothOption.SmoothMethod.NBILATERAL))
+            {
+                TestMeshes.Click(form, "Operations", "Process");
+                TestMeshes.Click(form, "Operations", "ReSolve");
+                double[] afterRun = (double[])form.Mesh.VertexPos.Clone();
+                TestMeshes.Click(form, "Operations", "Restore positions");
+                TestMeshes.Click(form, "Operations", "ReSolve");
+                Assert.Equal(afterRun, form.Mesh.VertexPos);
+            }
+        }
+
+        [Fact]
+        public void TheMeanCurvatureTriangleConstraintTakesBoundaryEdgesAsFlat()
+        {
+            // A square pyramid without its base: each face has one boundary edge.
+            string path = Path.Combine(Path.GetTempPath(), "isoline-test-pyramid.obj");
+            File.WriteAllText(path, "v 0 0 1\nv 1 0 0\nv 0 1 0\nv -1 0 0\nv 0 -1 0\nf 1 2 3\nf 1 3 4\nf 1 4 5\nf 1 5 2\n");
+            using (MainForm form = TestMeshes.Open(path))
+            {
+                TestMeshes.Click(form, "Tools", "Smoother");
+                TestMeshes.SetInGrid(form, "Tool", "TriConstraint", Smoother.TriConstraints.MC);
+                // Each face is equilateral with sides sqrt(2); across its two other edges the
+                // normal jumps by |n0 - n| = sqrt(4/3), so (2·sqrt(2)·sqrt(4/3) / 3) / (3·sqrt(2)).
+                foreach (double w in (double[])typeof(Smoother).GetField("triWeights", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form.Tool))
+                    Assert.Equal(2 * Math.Sqrt(4.0 / 3) / 9, w, 9);
             }
         }
 
