@@ -212,6 +212,10 @@ namespace IsolineEditing
             while (!pq.IsEmpty())
             {
                 node min = pq.DeleteMin() as node;
+                // Keys are not decreased in the queue: a shorter distance is inserted again, and
+                // an entry whose key is no longer its node's distance is passed over.
+                if (min.cost > dist[min.id])
+                    continue;
                 // The matrix is dense, so each node removed scans every other node, giving
                 // O(dim^2) work.
                 for (int i = 0; i < dim; i++)
@@ -221,6 +225,7 @@ namespace IsolineEditing
                     {
                         dist[i] = alt;
                         prev[i] = min.id;
+                        pq.Insert(new node(i, alt));
                     }
                 }
             }

@@ -38,8 +38,9 @@ namespace IsolineEditing
             int m = S.Length;
             int n = T.Length;
            //Construct an augmented matrix, with extra column as the skip cost and extra
-            //rows as arbitrary cost
-            double[,] augmatrix = new double[T.Length + 1, T.Length + 1];          
+            //rows as arbitrary cost; S rows beyond n + 1 get a skip column each
+            int size = Math.Max(m, n + 1);
+            double[,] augmatrix = new double[size, size];
 
             //Calculate skip cost
             double[] t = new double[m];
@@ -71,13 +72,14 @@ namespace IsolineEditing
             //Assign skip cost
             for (int i = 0; i < m; i++)
             {
-                augmatrix[i, n] = skipCost;
+                for (int j = n; j < size; j++)
+                    augmatrix[i, j] = skipCost;
             }
 
             //Assign arbitrary cost
-            for (int i = m; i < n + 1; i++)
+            for (int i = m; i < size; i++)
             {
-                for (int j = 0; j < n + 1; j++)
+                for (int j = 0; j < size; j++)
                 {
                     augmatrix[i, j] = arbCost;
                 }
@@ -87,12 +89,12 @@ namespace IsolineEditing
             // the real costs for summing.
             double[,] graph = augmatrix.Clone() as double[,];
             Munkres munkSolver = new Munkres();
-            munkSolver.solve(ref graph, n + 1, n + 1);
+            munkSolver.solve(ref graph, size, size);
 
             double dist = 0;
             for (int i = 0; i < m; i++)
             {
-                for (int j = 0; j < n + 1; j++)
+                for (int j = 0; j < size; j++)
                 {
                     // A zero left in the solved copy marks an assigned cell; only S's real rows
                     // are summed, so padding rows add nothing.
@@ -115,7 +117,9 @@ namespace IsolineEditing
             for (int i = 0; i < n - 1; i++)
             {
                 double diff = s[i] - t[i];
-                dist += diff * diff / (s[i] + t[i]);
+                // A bin empty in both adds nothing (0 / 0 would be NaN).
+                if (s[i] + t[i] != 0)
+                    dist += diff * diff / (s[i] + t[i]);
             }
 
             double diffPath = s[n - 1] - t[n - 1];
@@ -198,18 +202,16 @@ namespace IsolineEditing
 
                     Munkres munkSolver = new Munkres();
                     munkSolver.solve(ref graph, n, n);
-                    // Restarts for every mesh i, and mesh 0's anchors are recoloured on each pass,
-                    // so mesh 0 keeps the colours from the last pass.
-                    int colorIndex = 0;
-
+                    // Each anchor of mesh 0 keeps its own index as its colour, and the anchor
+                    // matched to it on mesh i takes that colour, so all meshes agree.
                     for (int r = 0; r < m; r++)
                     {
                         for (int c = 0; c < n; c++)
                         {
                             if (graph[r, c] == 0)
                             {
-                                meshList[0].Skeletonizer.AssignAnchorColor(r, colorIndex);
-                                meshList[i].Skeletonizer.AssignAnchorColor(c, colorIndex++);
+                                meshList[0].Skeletonizer.AssignAnchorColor(r, r);
+                                meshList[i].Skeletonizer.AssignAnchorColor(c, r);
                             }
                         }
                     }
@@ -236,7 +238,6 @@ namespace IsolineEditing
 
                     Munkres munkSolver = new Munkres();
                     munkSolver.solve(ref graph, m, m);
-                    int colorIndex = 0;
 
                     for (int r = 0; r < n; r++)
                     {
@@ -244,8 +245,8 @@ namespace IsolineEditing
                         {
                             if (graph[r, c] == 0)
                             {
-                                meshList[i].Skeletonizer.AssignAnchorColor(r, colorIndex);
-                                meshList[0].Skeletonizer.AssignAnchorColor(c, colorIndex++);
+                                meshList[i].Skeletonizer.AssignAnchorColor(r, c);
+                                meshList[0].Skeletonizer.AssignAnchorColor(c, c);
                             }
                         }
                     }

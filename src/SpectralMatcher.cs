@@ -93,10 +93,8 @@ namespace IsolineEditing
 
                     Munkres munkSolver = new Munkres();
                     munkSolver.solve(ref graph, n, n);
-                    // Restarts per mesh i, and mesh 0 is recoloured on each pass, so its final
-                    // colours come from the last mesh.
-                    int colorIndex = 0;
-
+                    // Each anchor of mesh 0 keeps its own index as its colour, and the anchor
+                    // matched to it on mesh i takes that colour, so all meshes agree.
                     for (int r = 0; r < m; r++)
                     {
                         for (int c = 0; c < n; c++)
@@ -105,8 +103,8 @@ namespace IsolineEditing
                             // scanned, so padding rows never assign a colour.
                             if (graph[r, c] == 0)
                             {
-                                meshList[0].Skeletonizer.AssignAnchorColor(r, colorIndex);
-                                meshList[i].Skeletonizer.AssignAnchorColor(c, colorIndex++);
+                                meshList[0].Skeletonizer.AssignAnchorColor(r, r);
+                                meshList[i].Skeletonizer.AssignAnchorColor(c, r);
                             }
                         }
                     }
@@ -133,7 +131,6 @@ namespace IsolineEditing
 
                     Munkres munkSolver = new Munkres();
                     munkSolver.solve(ref graph, m, m);
-                    int colorIndex = 0;
 
                     for (int r = 0; r < n; r++)
                     {
@@ -141,8 +138,8 @@ namespace IsolineEditing
                         {
                             if (graph[r, c] == 0)
                             {
-                                meshList[i].Skeletonizer.AssignAnchorColor(r, colorIndex);
-                                meshList[0].Skeletonizer.AssignAnchorColor(c, colorIndex++);
+                                meshList[i].Skeletonizer.AssignAnchorColor(r, c);
+                                meshList[0].Skeletonizer.AssignAnchorColor(c, c);
                             }
                         }
                     }
