@@ -347,8 +347,7 @@ namespace IsolineEditing
         {
           fixed (double* val = C.Values)
           {
-            void* solver = CreaterCholeskySolver(C.ColumnSize, C.NumNonZero, rowIndex, colIndex, val);
-            return solver;
+            return CreaterCholeskySolver(C.ColumnSize, C.NumNonZero, rowIndex, colIndex, val);
           }
         }
       }
@@ -488,7 +487,7 @@ namespace IsolineEditing
     /// Per segment, fits q with q*n_rest ≈ n_now, using q = (Σ n2 n1ᵀ)(Σ n1 n1ᵀ)^-1, then keeps its
     /// orthogonal factor. A1 has no inverse when all rest normals of the segment lie in one plane.
     /// </summary>
-    private unsafe void Update_Recuded()
+    private unsafe void Update_Reduced()
     {
       int j = 0;
       for (int i = 0; i < seg.Segments.Length; i++)
@@ -554,7 +553,7 @@ namespace IsolineEditing
       mesh.ComputeVertexNormal();
     }
 
-    private unsafe void Deform_Recuded()
+    private unsafe void Deform_Reduced()
     {
       int n = mesh.VertexCount;
       double[] tran = new double[seg.Segments.Length * 4];
@@ -590,12 +589,12 @@ namespace IsolineEditing
     private unsafe void DrawSegmentation()
     {
       OpenGL.glPointSize(4);
-      OpenGL.glEnableClientState(OpenGL.__enum.GL_VERTEX_ARRAY);
+      OpenGL.glEnableClientState(OpenGL.GL_VERTEX_ARRAY);
       fixed (double* vertices = mesh.VertexPos)
       {
-        OpenGL.glVertexPointer(3, OpenGL.__enum.GL_DOUBLE, 0, vertices);
+        OpenGL.glVertexPointer(3, OpenGL.GL_DOUBLE, 0, vertices);
 
-        OpenGL.glBegin(OpenGL.__enum.GL_POINTS);
+        OpenGL.glBegin(OpenGL.GL_POINTS);
         int j = 0;
         foreach (List<int> list in seg.Segments)
         {
@@ -625,7 +624,7 @@ namespace IsolineEditing
         // glEnd stays inside the fixed block while the vertex array is pinned.
         OpenGL.glEnd();
       }
-      OpenGL.glDisableClientState(OpenGL.__enum.GL_VERTEX_ARRAY);
+      OpenGL.glDisableClientState(OpenGL.GL_VERTEX_ARRAY);
     }
 
 
@@ -634,7 +633,7 @@ namespace IsolineEditing
       switch (deformMethod)
       {
         case EnumDeformMethod.Standard: Deform_Standard(); break;
-        case EnumDeformMethod.Reduced: Deform_Recuded(); break;
+        case EnumDeformMethod.Reduced: Deform_Reduced(); break;
         default: break;
       }
     }
@@ -644,7 +643,7 @@ namespace IsolineEditing
       switch (deformMethod)
       {
         case EnumDeformMethod.Standard: Update_Standard(); break;
-        case EnumDeformMethod.Reduced: Update_Recuded(); break;
+        case EnumDeformMethod.Reduced: Update_Reduced(); break;
         default: break;
       }
     }

@@ -31,16 +31,6 @@ namespace CsGL.OpenGL
         public const uint GL_LINE_BIT = 0x00000004;
         public const uint GL_ENABLE_BIT = 0x00002000;
 
-        /// <summary>
-        /// The same constants under the enum-style name some callers use.
-        /// </summary>
-        public static class __enum
-        {
-            public const uint GL_POINTS = OpenGL.GL_POINTS;
-            public const uint GL_DOUBLE = OpenGL.GL_DOUBLE;
-            public const uint GL_VERTEX_ARRAY = OpenGL.GL_VERTEX_ARRAY;
-        }
-
         public static void glEnable(uint cap) { }
         public static void glDisable(uint cap) { }
         public static void glEnableClientState(uint array) { }
