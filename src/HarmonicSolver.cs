@@ -304,9 +304,8 @@ namespace IsolineEditing
             // since only ColumnSize is passed as n.
             fixed (int* rowIdx = C.RowIndex) fixed (int* colIdx = C.ColIndex) fixed (double* val = C.Values)
             {
-                void* solver = CreaterCholeskySolver(C.ColumnSize, C.NumNonZero,
+                return CreaterCholeskySolver(C.ColumnSize, C.NumNonZero,
                                                 rowIdx, colIdx, val);
-                return solver;
             }
         }
 
@@ -482,8 +481,8 @@ namespace IsolineEditing
 			this.randomFields.Clear();
 			foreach (int seed in this.seedVertices)
 			{
-				double[] item = this.ObtainStochasticField(seed);
-				this.randomFields.Add(item);
+				double[] field = this.ObtainStochasticField(seed);
+				this.randomFields.Add(field);
 			}
 			// Assigning through the property also builds the per-vertex field, its colours and its
 			// isolines for field 0.
@@ -520,9 +519,8 @@ namespace IsolineEditing
 					sparseMatrix.AddValueTo(i, i, -1.0);
 				}
 			}
-			double[] x = new double[faceCount];
-            CCSMatrix cCSMatrix = new CCSMatrix(sparseMatrix);
-			void* solver = this.Factorization(cCSMatrix);
+            CCSMatrix ccsMatrix = new CCSMatrix(sparseMatrix);
+			void* solver = this.Factorization(ccsMatrix);
             double[] result = new double[faceCount];
             fixed (double* px = result) fixed (double* pb = rhs)
             {
@@ -535,8 +533,7 @@ namespace IsolineEditing
                     result[j] = 0.0;
                 }
             }
-			x = result;
-			return x;
+			return result;
         }
 		/// <summary>
 		/// Row i gives sum_j p_ij x_j - x_i = 0. Neighborhood_I contains i itself, so the diagonal
@@ -595,12 +592,11 @@ namespace IsolineEditing
                     B[row++] = 0.0;
                 }
             }               		
-            double[] x = new double[faceCount];
-            CCSMatrix cCSMatrix = new CCSMatrix(sparseMatrix);
-			CCSMatrix colMajorATA = this.MultiplyATA(cCSMatrix);
+            CCSMatrix ccsMatrix = new CCSMatrix(sparseMatrix);
+			CCSMatrix colMajorATA = this.MultiplyATA(ccsMatrix);
             void* solver = this.Factorization(colMajorATA);
             double[] Atb = new double[faceCount];
-			cCSMatrix.PreMultiply(B, Atb);
+			ccsMatrix.PreMultiply(B, Atb);
 			double[] X = new double[faceCount];
             fixed (double* px = X) fixed (double* pb = Atb)
             {
@@ -617,8 +613,6 @@ namespace IsolineEditing
                     X[i] = 0.0;
                 }
             }
-            x = X;
- 
             foreach (int f in neighbors)
             {
                 Program.PrintText(X[f].ToString());
@@ -634,7 +628,7 @@ namespace IsolineEditing
             }
             Program.PrintText("min=" + minVal + " , max=" + maxVal);
             
-			return x;
+			return X;
 		}
         // Probabilities of a face in the neighborhood
         // p_ij : eq.(5) -- p_II
@@ -1689,13 +1683,13 @@ namespace IsolineEditing
                     IndexInVector++;
                     OpenGL.glBegin(OpenGL.GL_LINES);
 
-                    OpenGL.glColor3f(0, (float)0.4, (float)0.6);
+                    OpenGL.glColor3f(0, 0.4f, 0.6f);
                     OpenGL.glVertex3d(piV.x, piV.y, piV.z);
-                    OpenGL.glColor3f(1, (float)0.8, (float)0.8);
+                    OpenGL.glColor3f(1, 0.8f, 0.8f);
                     OpenGL.glVertex3d(pi1.x, pi1.y, pi1.z);
 
                     OpenGL.glEnd();
-                    OpenGL.glColor3f(0, (float)0.4, (float)0.6);
+                    OpenGL.glColor3f(0, 0.4f, 0.6f);
                     Program.Print3DText(pi2, s);
                     OpenGL.glArrayElement(vi);
                 }
@@ -1714,15 +1708,14 @@ namespace IsolineEditing
             OpenGL.glPolygonMode(OpenGL.GL_FRONT_AND_BACK, OpenGL.GL_FILL);
             OpenGL.glEnable(OpenGL.GL_LIGHTING);
             OpenGL.glEnable(OpenGL.GL_NORMALIZE);
-            Mesh dualMesh = mesh;
             OpenGL.glEnableClientState(OpenGL.GL_VERTEX_ARRAY);
-            fixed (double* p = dualMesh.VertexPos)
-            fixed (double* n = dualMesh.FaceNormal)
+            fixed (double* p = mesh.VertexPos)
+            fixed (double* n = mesh.FaceNormal)
             {
                 OpenGL.glVertexPointer(3, OpenGL.GL_DOUBLE, 0, p);
                 OpenGL.glBegin(OpenGL.GL_TRIANGLES);
                 int i = 0, j = 0;
-                while (i < dualMesh.FaceCount)
+                while (i < mesh.FaceCount)
                 {
                     // Flat colour and normal per face: triDisplayColor and FaceNormal both hold
                     // three doubles per face at offset j.
@@ -1731,9 +1724,9 @@ namespace IsolineEditing
                         triDisplayColor[j + 1], 
                         triDisplayColor[j + 2]);
                     OpenGL.glNormal3dv(n + j);
-                    OpenGL.glArrayElement(dualMesh.FaceIndex[j]);
-                    OpenGL.glArrayElement(dualMesh.FaceIndex[j + 1]);
-                    OpenGL.glArrayElement(dualMesh.FaceIndex[j + 2]);
+                    OpenGL.glArrayElement(mesh.FaceIndex[j]);
+                    OpenGL.glArrayElement(mesh.FaceIndex[j + 1]);
+                    OpenGL.glArrayElement(mesh.FaceIndex[j + 2]);
                     i++; j += 3;
                 }
                 OpenGL.glEnd();
@@ -1847,20 +1840,20 @@ namespace IsolineEditing
         /// 0.75 gives (0.5,0.5,0), and 1 gives (1,0,0). Adjacent bands meet at the same colour. A
         /// constant field gives 0/0, and only the first VertexCount entries are coloured.
         /// </summary>
-        private double[] AssignColors(double[] gragient)
+        private double[] AssignColors(double[] gradient)
         {
             double min = double.MaxValue;
             double max = double.MinValue;
-            for (int i = 0; i < gragient.Length; i++)
+            for (int i = 0; i < gradient.Length; i++)
             {
-                if (gragient[i] < min)
-                    min = gragient[i];
-                if (gragient[i] > max)
-                    max = gragient[i];
+                if (gradient[i] < min)
+                    min = gradient[i];
+                if (gradient[i] > max)
+                    max = gradient[i];
             }
             Program.PrintText("min = " +min.ToString() + " , max = "+max.ToString());
             
-            double[] color = new double[gragient.Length * 3];
+            double[] color = new double[gradient.Length * 3];
             double mid = (min + max) * 0.5f;
             double mm, mM;
             mm = (min + mid) * 0.5;
@@ -1869,7 +1862,7 @@ namespace IsolineEditing
             int idxColor = 0;
             while (idxV < mesh.VertexCount)
             {
-                double diff = gragient[idxV];
+                double diff = gradient[idxV];
                 if (diff < mm)
                 {
                     double x = (diff - min) / (mm - min);
