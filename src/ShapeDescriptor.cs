@@ -188,8 +188,8 @@ namespace IsolineEditing
             }
 
 
-        } // class MeshPointin
-        #endregion ComputerDistortion
+        } // class MeshPoint
+        #endregion ComputeMax2SPDist
 
         #region Isoline
         private class FaceRecord : IComparable
@@ -525,26 +525,26 @@ namespace IsolineEditing
                 // current positions. Small values mark regions the shrink collapsed.
                 CalcGradientBySVD();
                 // find minimum
-                double maxfV = double.MaxValue;
-                // maxfV ends as the smallest vGradient and fVid as its vertex; ties keep the
+                double minGradient = double.MaxValue;
+                // minGradient ends as the smallest vGradient and fVid as its vertex; ties keep the
                 // lowest index.
                 int fVid = -1;
                 for (int j = 0; j < vCount; ++j)
                 {
-                    if (vGradient[j] < maxfV)
+                    if (vGradient[j] < minGradient)
                     {
-                        maxfV = vGradient[j];
+                        minGradient = vGradient[j];
                         fVid = j;
                     }
                 }
 
                 // Stops once every vertex keeps a stretch above threshold (0.2), so fewer than
                 // maxNumofFeatures points can result.
-                if (maxfV > threshold)
+                if (minGradient > threshold)
                     break;
 
 
-                featurePointsError.Add(maxfV);
+                featurePointsError.Add(minGradient);
 
                 // On the first feature the seed pins are dropped and A is rebuilt, so they only
                 // shape the first shrink. posWeight keeps older entries, but only vertices listed
@@ -1018,8 +1018,6 @@ namespace IsolineEditing
         {
             int vCount = mesh.VertexCount;
             // BFS
-            int sp = source;
-
             bool[] visited = new bool[vCount];
             int[] father = new int[vCount];
             for (int i = 0; i < vCount; i++)
@@ -1030,9 +1028,9 @@ namespace IsolineEditing
 
 
             Queue<int> Q = new Queue<int>();
-            Q.Enqueue(sp);
+            Q.Enqueue(source);
             bool find = source == target;
-            visited[sp] = true;
+            visited[source] = true;
 
             while (0 < Q.Count && !find)
             {
@@ -1072,8 +1070,7 @@ namespace IsolineEditing
             int vCount = mesh.VertexCount;
             // BFS
             int[] dists = new int[vCount];
-            int sp = source;
-            dists[sp] = 0;
+            dists[source] = 0;
             bool[] visited = new bool[vCount];
             int i;
             for (i = 0; i < vCount; i++)
@@ -1081,8 +1078,8 @@ namespace IsolineEditing
 
 
             Queue<int> Q = new Queue<int>();
-            Q.Enqueue(sp);
-            visited[sp] = true;
+            Q.Enqueue(source);
+            visited[source] = true;
 
             while (0 < Q.Count)
             {
@@ -1168,7 +1165,7 @@ namespace IsolineEditing
             for (int i = 0; i < nAnchor; ++i)
             {
             //computing the iso value
-                isovalue = AssignUniformIsovalues(0, maxAnchordist[i], maxAnchordist[i]/1);
+                isovalue = AssignUniformIsovalues(0, maxAnchordist[i], maxAnchordist[i]);
                 FaceRecord[][] records = LocateIsolines(harmonic[i], isovalue);
                 Isoline[][] lines = Convert2Isolines(records);
                 CalcIsolineRadious(lines);
@@ -1199,10 +1196,10 @@ namespace IsolineEditing
                 occupied[i] = -1;
                 occupiedr[i] = 0d;
             }
-            Isoline[] count = new Isoline[vCount];
-            double[] c = new double[vCount];
+            Isoline[] chosen = new Isoline[vCount];
+            double[] minRadius = new double[vCount];
             for (int i = 0; i < vCount; ++i)
-                c[i] = double.MaxValue;
+                minRadius[i] = double.MaxValue;
             for (int i = 0; i < nSamples; ++i)
             {
                 Isoline iso = fullIsoList[i];
@@ -1212,14 +1209,13 @@ namespace IsolineEditing
                     for (int j = 0; j < 3; ++j)
                         verts.Add(mesh.FaceIndex[3 * fr.index + j]);
                 }
-                //name it iso
-                double rrr = iso.radii;
+                double radius = iso.radii;
                 foreach (int v in verts)
                 {
-                    if (c[v] > rrr)
+                    if (minRadius[v] > radius)
                     {
-                        c[v] = rrr;
-                        count[v] = iso;
+                        minRadius[v] = radius;
+                        chosen[v] = iso;
                         occupiedr[v] = iso.radii;
                         // At this stage occupied holds an index into fullIsoList.
                         occupied[v] = i;
@@ -1251,8 +1247,8 @@ namespace IsolineEditing
             for (int i = 0; i < vCount; ++i)
             {
                 // From here on occupied holds sampleIsoList indices, as ObtainFVectors expects.
-                if (count[i] != null)
-                    occupied[i] = count[i].id;
+                if (chosen[i] != null)
+                    occupied[i] = chosen[i].id;
             }
         }
 
@@ -1359,7 +1355,7 @@ namespace IsolineEditing
                             }
                             // Path entries (vertices, one more than hops) over the largest
                             // anchor-to-anchor hop count, e.g. 43 / 84 ≈ 0.51.
-                            distort[kDimension] = (double)path.Length / (double)max2AnchorsDist; 
+                            distort[kDimension] = (double)path.Length / max2AnchorsDist; 
                             anchors[i].descriptor[count] = distort;
                             anchors[i].paths[count++] = tLine.ToArray();
                         
@@ -1368,7 +1364,7 @@ namespace IsolineEditing
             }
             // Scale factor: the mean of the radius entries of all descriptors. The last (length)
             // entry is left out of both the factor and the scaling below.
-            double count1 = 0;
+            double meanRadius = 0;
             int nEntries = 0;
 
             for (int i = 0; i < nAnchor; ++i)
@@ -1379,12 +1375,12 @@ namespace IsolineEditing
                     int len = anchors[i].descriptor[j].Length - 1;
                     for (int k = 0; k < len; ++k)
                     {
-                        count1 += anchors[i].descriptor[j][k];
+                        meanRadius += anchors[i].descriptor[j][k];
                     }
                     nEntries += len;
                 }
             }
-            count1 /= nEntries;
+            meanRadius /= nEntries;
 
             for (int i = 0; i < nAnchor; ++i)
             {
@@ -1395,7 +1391,7 @@ namespace IsolineEditing
                         int len = anchors[i].descriptor[j].Length - 1;
                         for (int k = 0; k < len; ++k)
                         {
-                            anchors[i].descriptor[j][k] = anchors[i].descriptor[j][k] / count1;
+                            anchors[i].descriptor[j][k] = anchors[i].descriptor[j][k] / meanRadius;
                         }
                     }
                 
@@ -1424,7 +1420,7 @@ namespace IsolineEditing
         public double[][][] Descriptor()
         {
             int nAnchors = anchors.Length;
-            double[][][] dst = new double[nAnchors][][]; ;
+            double[][][] dst = new double[nAnchors][][];
             for (int i = 0; i < nAnchors; ++i)
             {
                 dst[i] = anchors[i].descriptor;
@@ -1869,8 +1865,7 @@ namespace IsolineEditing
             {
                 fixed (double* pv = C.Values)
                 {
-                    void* solver = CreaterCholeskySolver(C.ColumnSize, C.NumNonZero, pra, pca, pv);
-                    return solver;
+                    return CreaterCholeskySolver(C.ColumnSize, C.NumNonZero, pra, pca, pv);
                 }
             }
         }
