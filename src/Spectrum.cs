@@ -140,7 +140,7 @@ namespace IsolineEditing
             for (int i = 0; i < isovalue.Length; i++)
             {
                 double freq = isovalue[i];
-                List<FaceRecord> records_ = new List<FaceRecord>();
+                List<FaceRecord> isoFaces = new List<FaceRecord>();
                 int k = 0;
                 int k3 = 0;
                 while (k < mesh.FaceCount)
@@ -218,73 +218,72 @@ namespace IsolineEditing
                     // segment.
                     if (record != null && record.e1 != -1 && record.e2 != -1)
                     {                        
-                        Vector3d va_ = new Vector3d(mesh.VertexPos, va * 3);
-                        Vector3d vb_ = new Vector3d(mesh.VertexPos, vb * 3);
-                        Vector3d vc_ = new Vector3d(mesh.VertexPos, vc * 3);
+                        Vector3d pa = new Vector3d(mesh.VertexPos, va * 3);
+                        Vector3d pb = new Vector3d(mesh.VertexPos, vb * 3);
+                        Vector3d pc = new Vector3d(mesh.VertexPos, vc * 3);
 
-                        Vector3d va__ = new Vector3d(mesh.VertexPos, va * 3);
-                        Vector3d vb__ = new Vector3d(mesh.VertexPos, vb * 3);
-                        Vector3d vc__ = new Vector3d(mesh.VertexPos, vc * 3);
-                        Vector3d n, p, q, p_, q_;
+                        Vector3d ta = new Vector3d(mesh.VertexPos, va * 3);
+                        Vector3d tb = new Vector3d(mesh.VertexPos, vb * 3);
+                        Vector3d tc = new Vector3d(mesh.VertexPos, vc * 3);
+                        Vector3d n, p, q, op, oq;
                         
-                        Vector3d v1 = vb__ - va__;
-                        Vector3d v2 = vc__ - va__;
+                        Vector3d v1 = tb - ta;
+                        Vector3d v2 = tc - ta;
                         Vector3d normal = v1.Cross(v2);
                         n = normal.Normalize();
 
-                        p = q = p_ = q_ = default(Vector3d);
+                        p = q = op = oq = default(Vector3d);
 
                         switch (record.e1)
                         {
                             case 0:
-                                p_ = vb_ * record.ratio1 + va_ * (1d - record.ratio1);
-                                p = vb__ * record.ratio1 + va__ * (1d - record.ratio1);
+                                op = pb * record.ratio1 + pa * (1d - record.ratio1);
+                                p = tb * record.ratio1 + ta * (1d - record.ratio1);
                                 break;
                             case 1:
-                                p_ = vc_ * record.ratio1 + vb_ * (1d - record.ratio1);
-                                p = vc__ * record.ratio1 + vb__ * (1d - record.ratio1);
+                                op = pc * record.ratio1 + pb * (1d - record.ratio1);
+                                p = tc * record.ratio1 + tb * (1d - record.ratio1);
                                 break;
                             case 2:
-                                p_ = va_ * record.ratio1 + vc_ * (1d - record.ratio1);
-                                p = va__ * record.ratio1 + vc__ * (1d - record.ratio1);
+                                op = pa * record.ratio1 + pc * (1d - record.ratio1);
+                                p = ta * record.ratio1 + tc * (1d - record.ratio1);
                                 break;
                         }
 
                         switch (record.e2)
                         {
                             case 0:
-                                q_ = vb_ * record.ratio2 + va_ * (1d - record.ratio2);
-                                q = vb__ * record.ratio2 + va__ * (1d - record.ratio2);
+                                oq = pb * record.ratio2 + pa * (1d - record.ratio2);
+                                q = tb * record.ratio2 + ta * (1d - record.ratio2);
                                 break;
                             case 1:
-                                q_ = vc_ * record.ratio2 + vb_ * (1d - record.ratio2);
-                                q = vc__ * record.ratio2 + vb__ * (1d - record.ratio2);
+                                oq = pc * record.ratio2 + pb * (1d - record.ratio2);
+                                q = tc * record.ratio2 + tb * (1d - record.ratio2);
                                 break;
                             case 2:
-                                q_ = va_ * record.ratio2 + vc_ * (1d - record.ratio2);
-                                q = va__ * record.ratio2 + vc__ * (1d - record.ratio2);
+                                oq = pa * record.ratio2 + pc * (1d - record.ratio2);
+                                q = ta * record.ratio2 + tc * (1d - record.ratio2);
                                 break;
                         }
                         record.n1 = n;
                         record.p = p;
                         record.q = q;
-                        record.op = p_;
-                        record.oq = q_;
+                        record.op = op;
+                        record.oq = oq;
                         record.iso = q - p;                        
                         // n2 is the unit vector in the face plane perpendicular to the segment,
                         // with its side set by the face winding va, vb, vc.
-                        Vector3d n_ = n.Cross(record.iso);                        
-                        record.n2 = n_.Normalize();
+                        record.n2 = n.Cross(record.iso).Normalize();
 
                         // Faces are appended in ascending face index k, which keeps each
                         // records[i] sorted for the BinarySearch in Convert2Isolines.
-                        records_.Add(record);
+                        isoFaces.Add(record);
                     }
                     #endregion
                     k++;        
                     k3 += 3;
                 }
-                records[i] = records_.ToArray();
+                records[i] = isoFaces.ToArray();
             }
             return records;
         }
@@ -775,44 +774,44 @@ namespace IsolineEditing
         /// <summary>
         /// Assign color for each vertex based on its gradient
         /// </summary>
-        private void AssignVColorByGradient(double[] gragient)
+        private void AssignVColorByGradient(double[] gradient)
         {
             double minD = double.MaxValue;
             double maxD = double.MinValue;
-            FindMinMax(gragient, ref minD, ref maxD);
+            FindMinMax(gradient, ref minD, ref maxD);
 
             double mid = (minD + maxD) * 0.5;
-            double rmid = (minD + mid) * 0.5;
-            double lmid = (mid + maxD) * 0.5;
+            double lowerMid = (minD + mid) * 0.5;
+            double upperMid = (mid + maxD) * 0.5;
             int i = 0;
             int j = 0;
             while (i < mesh.VertexCount)
             {
-                double v = gragient[i];
-                if (v < rmid)
+                double v = gradient[i];
+                if (v < lowerMid)
                 {
-                    double ratio = (v - minD) / (rmid - minD);
+                    double ratio = (v - minD) / (lowerMid - minD);
                     displayClr[j] = 0;
                     displayClr[j + 1] = ratio * 0.5;
                     displayClr[j + 2] = (2 - ratio) * 0.5;
                 }
                 else if (v < mid)
                 {
-                    double ratio = (v - rmid) / (mid - rmid);
+                    double ratio = (v - lowerMid) / (mid - lowerMid);
                     displayClr[j] = 0;
                     displayClr[j + 1] = (1 + ratio) * 0.5;
                     displayClr[j + 2] = (1 - ratio) * 0.5;
                 }
-                else if (v < lmid)
+                else if (v < upperMid)
                 {
-                    double ratio = (v - mid) / (lmid - mid);
+                    double ratio = (v - mid) / (upperMid - mid);
                     displayClr[j] = (ratio) * 0.5;
                     displayClr[j + 1] = (2 - ratio) * 0.5;
                     displayClr[j + 2] = 0;
                 }
                 else
                 {
-                    double ratio = (v - lmid) / (maxD - lmid);
+                    double ratio = (v - upperMid) / (maxD - upperMid);
                     displayClr[j] = (1 + ratio) * 0.5;
                     displayClr[j + 1] = (1 - ratio) * 0.5;
                     displayClr[j + 2] = 0;
@@ -841,11 +840,11 @@ namespace IsolineEditing
             {
                 fixed (int* fp = mesh.FaceIndex)
                 {
-                    OpenGL.glVertexPointer(3, OpenGL.GL_DOUBLE, 0, (void*)vp);
-                    OpenGL.glColorPointer(3, OpenGL.GL_DOUBLE, 0, (void*)cp);
-                    OpenGL.glNormalPointer(OpenGL.GL_DOUBLE, 0, (void*)vnp);            
+                    OpenGL.glVertexPointer(3, OpenGL.GL_DOUBLE, 0, vp);
+                    OpenGL.glColorPointer(3, OpenGL.GL_DOUBLE, 0, cp);
+                    OpenGL.glNormalPointer(OpenGL.GL_DOUBLE, 0, vnp);            
 
-                    OpenGL.glDrawElements(OpenGL.GL_TRIANGLES, mesh.FaceCount * 3, OpenGL.GL_UNSIGNED_INT, (void*)fp); 
+                    OpenGL.glDrawElements(OpenGL.GL_TRIANGLES, mesh.FaceCount * 3, OpenGL.GL_UNSIGNED_INT, fp); 
                 }
             }            
             // Client arrays are switched off so that later drawing does not read pointers into
