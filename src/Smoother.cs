@@ -185,7 +185,7 @@ namespace IsolineEditing
         /// </summary>
         public void AddGaussianNoise()
         {
-            double noise = 0;
+            double meanEdgeLength = 0;
             for (int i = 0; i < mesh.FaceCount; i++)
             {
                 int k = i * 3;
@@ -195,21 +195,21 @@ namespace IsolineEditing
                 Vector3d f = new Vector3d(mesh.VertexPos, fst*3);
                 Vector3d s = new Vector3d(mesh.VertexPos,snd*3);
                 Vector3d t = new Vector3d(mesh.VertexPos,trd*3);
-                noise+=(f-s).Length();
-                noise+=(f-t).Length();
-                noise+=(t-s).Length();
+                meanEdgeLength+=(f-s).Length();
+                meanEdgeLength+=(f-t).Length();
+                meanEdgeLength+=(t-s).Length();
             }
-            noise/=(3*mesh.FaceCount);
+            meanEdgeLength/=(3*mesh.FaceCount);
             double mean = 0.0;
-            double stdev = 0.1 * noise;
+            double stdev = 0.1 * meanEdgeLength;
             MathNet.Numerics.Distributions.NormalDistribution normDistri= new MathNet.Numerics.Distributions.NormalDistribution (mean, stdev);
             for (int i = 0; i < mesh.VertexCount; i++)
             {
-                double num = normDistri.NextDouble ();
+                double offset = normDistri.NextDouble ();
                 Vector3d normal = new Vector3d(mesh.VertexNormal, i*3);
-                mesh.VertexPos[3 * i] += num * normal.x;
-                mesh.VertexPos[3 * i + 1] += num * normal.y;
-                mesh.VertexPos[3 * i + 2] += num * normal.z;
+                mesh.VertexPos[3 * i] += offset * normal.x;
+                mesh.VertexPos[3 * i + 1] += offset * normal.y;
+                mesh.VertexPos[3 * i + 2] += offset * normal.z;
             }
             mesh.ComputeFaceNormal();
             mesh.ComputeVertexNormal();
@@ -1233,7 +1233,7 @@ namespace IsolineEditing
                     double var_tmp = tmpDist[j] - avgDist;
                     var += var_tmp * var_tmp;
                 }
-                double percent = 1-Math.Sqrt(var / (double)nnn);
+                double percent = 1-Math.Sqrt(var / nnn);
                 weights[i] = Math.Exp(-0.5 * percent * percent);
             }
             return weights;
@@ -1490,7 +1490,7 @@ namespace IsolineEditing
         {
             int F = mesh.FaceCount;
             SparseMatrix L = new SparseMatrix(F, F);
-            double magicNum = 1 - opt.SmoothNess;
+            double smoothingWeight = 1 - opt.SmoothNess;
             // One set is reused for every face and cleared at the end of each row. Without the
             // Clear, each row would also collect the neighbours of earlier faces.
             HashSet<int> neighbor = new HashSet<int>();
@@ -1516,7 +1516,7 @@ namespace IsolineEditing
 
                 // With FacePosWeights in use, fposWeight[i] is the face area over the mean area,
                 // so larger faces get stronger rows.
-                double w = fposWeight[i] * magicNum;
+                double w = fposWeight[i] * smoothingWeight;
 
                 double wsum=0;
                 int p=0;
@@ -1562,7 +1562,7 @@ namespace IsolineEditing
             int f = mesh.FaceCount;
             double[] initialNormal = new double[3 * f]; //store the output
             double[] normal = mesh.FaceNormal;
-            double magicNum = opt.SmoothNess;
+            double dataWeight = opt.SmoothNess;
             
             List<int> constraints = new List<int>();
             for (int i = 0; i < f; i++)
@@ -1574,13 +1574,13 @@ namespace IsolineEditing
                 foreach (int i in constraints)
                 {
                     L.AddRow();
-                    L.AddElement(L.RowSize - 1, i, fposWeight[i] * magicNum);
+                    L.AddElement(L.RowSize - 1, i, fposWeight[i] * dataWeight);
                 }
             else
             {
                 int vi = f;
                 foreach (int i in constraints)
-                    L.SetValueTo(vi++, i, fposWeight[i] * magicNum);
+                    L.SetValueTo(vi++, i, fposWeight[i] * dataWeight);
             }
 
             //prepare to solve
@@ -1598,7 +1598,7 @@ namespace IsolineEditing
             {
                 int j = f;
                 foreach (int i in constraints)
-                    b[j++] = normal[3 * i + k] * fposWeight[i] * magicNum; //set the fixed positions
+                    b[j++] = normal[3 * i + k] * fposWeight[i] * dataWeight; //set the fixed positions
                 CL.PreMultiply(b, Atb); //obtain A' * b
                 fixed (double* px = x, b1 = Atb)
                 {
@@ -1730,24 +1730,24 @@ namespace IsolineEditing
                 double w = (vAtBoundary[cur]) ? opt.BoundaryWeight : reverse * weight[cur];
                 // The three rows below are w times the identity, so each coordinate gets its own
                 // row w·x = w·x_old.
-                Matrix3d identiyMatrix = Matrix3d.IdentityMatrix() * w;
+                Matrix3d identityMatrix = Matrix3d.IdentityMatrix() * w;
                 Vector3d cons = pos * w;
 
                 #region  set row value
                 A.AddRow();
-                A.AddElement(A.RowSize - 1, cur3, identiyMatrix[0, 0]);
-                A.AddElement(A.RowSize - 1, cur3 + 1, identiyMatrix[0, 1]);
-                A.AddElement(A.RowSize - 1, cur3 + 2, identiyMatrix[0, 2]);
+                A.AddElement(A.RowSize - 1, cur3, identityMatrix[0, 0]);
+                A.AddElement(A.RowSize - 1, cur3 + 1, identityMatrix[0, 1]);
+                A.AddElement(A.RowSize - 1, cur3 + 2, identityMatrix[0, 2]);
 
                 A.AddRow();
-                A.AddElement(A.RowSize - 1, cur3, identiyMatrix[1, 0]);
-                A.AddElement(A.RowSize - 1, cur3 + 1, identiyMatrix[1, 1]);
-                A.AddElement(A.RowSize - 1, cur3 + 2, identiyMatrix[1, 2]);
+                A.AddElement(A.RowSize - 1, cur3, identityMatrix[1, 0]);
+                A.AddElement(A.RowSize - 1, cur3 + 1, identityMatrix[1, 1]);
+                A.AddElement(A.RowSize - 1, cur3 + 2, identityMatrix[1, 2]);
 
                 A.AddRow();
-                A.AddElement(A.RowSize - 1, cur3, identiyMatrix[2, 0]);
-                A.AddElement(A.RowSize - 1, cur3 + 1, identiyMatrix[2, 1]);
-                A.AddElement(A.RowSize - 1, cur3 + 2, identiyMatrix[2, 2]);
+                A.AddElement(A.RowSize - 1, cur3, identityMatrix[2, 0]);
+                A.AddElement(A.RowSize - 1, cur3 + 1, identityMatrix[2, 1]);
+                A.AddElement(A.RowSize - 1, cur3 + 2, identityMatrix[2, 2]);
                 #endregion
 
                 constraint[width + cur3] = cons.x;
@@ -1899,8 +1899,8 @@ namespace IsolineEditing
                     foreach (int j in neighbor)
                     {
                         Vector3d normal_j = new Vector3d(mesh.FaceNormal, j*3);
-                        double xx = weights[p++]*flapWeight[i] / weight_all;
-                        res_normals[i] += xx * normal_j;
+                        double weight = weights[p++]*flapWeight[i] / weight_all;
+                        res_normals[i] += weight * normal_j;
                     }
                 }
                 else 
@@ -2105,8 +2105,8 @@ namespace IsolineEditing
             i = 0;
             for (i = 0; i < v; i++)
             {
-                double rrr = ds[i] - sum;
-                var += rrr * rrr;
+                double deviation = ds[i] - sum;
+                var += deviation * deviation;
             }
             gs = Math.Sqrt(var / v);
         }
@@ -2140,8 +2140,8 @@ namespace IsolineEditing
                     double s = (nj - ni).Length();
                     double wc = Math.Exp(-c * c / gc2);
                     double ws = Math.Exp(-s * s / gs2);
-                    double ccc = opt.Testing ? c : 1;
-                    temp += ccc * wc * ws * ni;
+                    double distanceFactor = opt.Testing ? c : 1;
+                    temp += distanceFactor * wc * ws * ni;
                 }
                 temp = temp.Normalize();
                 fnormal[3 * i] = temp.x;
@@ -2500,8 +2500,8 @@ namespace IsolineEditing
                 tmp[1, 0] = a12;
                 tmp[1, 1] = a22;
 
-                MathNet.Numerics.LinearAlgebra.Matrix xxx=MathNet.Numerics.LinearAlgebra.Matrix.Create(tmp);
-                MathNet.Numerics.LinearAlgebra.EigenvalueDecomposition e=xxx.EigenvalueDecomposition;
+                MathNet.Numerics.LinearAlgebra.Matrix shapeMatrix=MathNet.Numerics.LinearAlgebra.Matrix.Create(tmp);
+                MathNet.Numerics.LinearAlgebra.EigenvalueDecomposition e=shapeMatrix.EigenvalueDecomposition;
                 MathNet.Numerics.LinearAlgebra.Matrix v=e.EigenVectors;
                 MathNet.Numerics.LinearAlgebra.Vector value=e.RealEigenvalues;
                 lamda1 = value[0];
@@ -2594,7 +2594,7 @@ namespace IsolineEditing
                 //The local coordinate axes of S at xi may not be accurate in this case,
                 //but they are sufficient for constructing the integration domain.
                 //So we construct a coordinate system using the vertex normal and the curvature direction of face Fi.
-                Matrix3d tensorMatirx = TensorMatrix(i);
+                Matrix3d tensorMatrix = TensorMatrix(i);
 
                 // Obtain Local Neighbor Vertices
                 HashSet<int> one_ring = new HashSet<int>();
@@ -2621,7 +2621,7 @@ namespace IsolineEditing
 
                     Vector3d pj = new Vector3d(mesh.VertexPos, j*3);
                     Vector3d delta = p - pj;
-                    double w = (tensorMatirx * delta).Dot(delta);
+                    double w = (tensorMatrix * delta).Dot(delta);
                     weights[ids++] = sum * Math.Exp(-w * w / 4 / local);
                 }
 
@@ -2777,7 +2777,7 @@ namespace IsolineEditing
                 //The local coordinate axes of S at xi may not be accurate in this case,
                 //but they are sufficient for constructing the integration domain.
                 //So we construct a coordinate system using the vertex normal and the curvature direction of face Fi.
-                Matrix3d tensorMatirx = TensorMatrixPerFace(i);
+                Matrix3d tensorMatrix = TensorMatrixPerFace(i);
 
                 // Obtain Local Neighbor Faces
                 HashSet<int> one_ring = new HashSet<int>();
@@ -2810,7 +2810,7 @@ namespace IsolineEditing
 
                     Vector3d pj = new Vector3d(mesh.DualVertexPos, j * 3);
                     Vector3d delta = p - pj;
-                    double w = (tensorMatirx * delta).Dot(delta);
+                    double w = (tensorMatrix * delta).Dot(delta);
                     weights[ids++] = area * Math.Exp(-w * w / 4 / local);
                 }
 
@@ -2863,7 +2863,7 @@ namespace IsolineEditing
                 //The local coordinate axes of S at xi may not be accurate in this case,
                 //but they are sufficient for constructing the integration domain.
                 //So we construct a coordinate system using the vertex normal and the curvature direction of face Fi.
-                Matrix3d tensorMatirx = TensorMatrixPerFace(i);
+                Matrix3d tensorMatrix = TensorMatrixPerFace(i);
 
                 // Obtain Local Neighbor Faces
                 HashSet<int> one_ring = new HashSet<int>();
@@ -2906,7 +2906,7 @@ namespace IsolineEditing
                     weight_sum+=area;
                     Vector3d pj = new Vector3d(mesh.DualVertexPos, j * 3);
                     Vector3d delta = p - pj;
-                    double w = (tensorMatirx * delta).Dot(delta);
+                    double w = (tensorMatrix * delta).Dot(delta);
                     weights[ids++] = area * Math.Exp(-w * w / 4 / local);
                 }
                 weights[localI] = weight_sum / 2.0;
@@ -3033,7 +3033,7 @@ namespace IsolineEditing
         /// branch keeps the candidate non-zero. The first is taken only when |y| &gt; |x|, so y is
         /// not 0. In the second, x = 0 forces y = 0 and leaves z non-zero for a unit normal.
         /// </summary>
-        private void SetVitrualTangents(Vector3d normal,ref Vector3d outt1,ref Vector3d outt2)
+        private void SetVirtualTangents(Vector3d normal,ref Vector3d outt1,ref Vector3d outt2)
         {
             if (Math.Abs(normal.x) < Math.Abs(normal.y))
             {
@@ -3121,7 +3121,7 @@ namespace IsolineEditing
                 //construct virtual normal plane
                 Vector3d normal_t1=new Vector3d();
                 Vector3d normal_t2 = new Vector3d();
-                SetVitrualTangents(normal, ref normal_t1, ref normal_t2);
+                SetVirtualTangents(normal, ref normal_t1, ref normal_t2);
 
                 //fetch center of triangle i
                 Vector3d center_i = new Vector3d(mesh.DualVertexPos, i * 3);
@@ -3702,18 +3702,18 @@ namespace IsolineEditing
         /// Example: for range 0–4, t = 1.5 falls in the second band with k = 0.5 and gives (0,
         /// 0.75, 0.25).
         /// </summary>
-        private void AssignVColorByGradient(double[] gragient)
+        private void AssignVColorByGradient(double[] gradient)
         {
             double minn=double.MaxValue;
             double maxx=double.MinValue;
-            FindTightRange(gragient, ref minn, ref maxx);
+            FindTightRange(gradient, ref minn, ref maxx);
             double maxc = (minn + maxx) * 0.5;
             double medianc = (minn + maxc) * 0.5;
             double minc = (maxc + maxx) * 0.5;
 
             for (int i = 0, j = 0; i < mesh.VertexCount; i++, j += 3)
             {
-                double t = gragient[i];
+                double t = gradient[i];
                 if (t < medianc)
                 {
                     double k = (t - minn) / (medianc - minn);
@@ -3748,18 +3748,18 @@ namespace IsolineEditing
         /// <summary>
         /// Same four-band mapping, per face into tcolor.
         /// </summary>
-        private void AssignTColorByGradient(double[] gragient)
+        private void AssignTColorByGradient(double[] gradient)
         {
             double minn = double.MaxValue;
             double maxx = double.MinValue;
-            FindTightRange(gragient, ref minn, ref maxx);
+            FindTightRange(gradient, ref minn, ref maxx);
             double maxc = (minn + maxx) * 0.5;
             double medianc = (minn + maxc) * 0.5;
             double minc = (maxc + maxx) * 0.5;
 
             for (int i = 0, j = 0; i < mesh.FaceCount; i++, j += 3)
             {
-                double t = gragient[i];
+                double t = gradient[i];
                 if (t < medianc)
                 {
                     double k = (t - minn) / (medianc - minn);
@@ -3792,7 +3792,7 @@ namespace IsolineEditing
         }
 
         /// <summary>
-        /// The palette has 42 colours, and ids wrap round modulo 42.
+        /// Ids wrap round modulo 42, so only the palette's first 42 colours are used.
         /// </summary>
         private void AssignVColorbyGroupId(int[] groupId)
         {
