@@ -256,7 +256,7 @@ namespace IsolineEditing
         private class Isoline
         {
             /// <summary>
-            /// Radius of the equal-perimeter circle, set by CalcIsolineRadious.
+            /// Radius of the equal-perimeter circle, set by CalcIsolineRadius.
             /// </summary>
             public double radii = 0;
 
@@ -944,7 +944,7 @@ namespace IsolineEditing
         /// Radius of the circle with the same perimeter: a total segment length of 6.2832 gives 1.
         /// Null entries (isovalues without crossings) are skipped.
         /// </summary>
-        private void CalcIsolineRadious(Isoline[][] lines)
+        private void CalcIsolineRadius(Isoline[][] lines)
         {
             for (int i = 0; i < lines.Length; ++i)
             {
@@ -1168,7 +1168,7 @@ namespace IsolineEditing
                 isovalue = AssignUniformIsovalues(0, maxAnchordist[i], maxAnchordist[i]);
                 FaceRecord[][] records = LocateIsolines(harmonic[i], isovalue);
                 Isoline[][] lines = Convert2Isolines(records);
-                CalcIsolineRadious(lines);
+                CalcIsolineRadius(lines);
                 isolines[i] = lines;
                 for (int j = 0; j < lines.Length; ++j)
                     for (int k = 0; k < lines[j].Length; ++k)

@@ -2014,7 +2014,7 @@ namespace IsolineEditing
         /// <summary>
         /// Twice the mean centroid distance from face f to its edge neighbours.
         /// </summary>
-        private double LocalRadious(int f)
+        private double LocalRadius(int f)
         {
             Vector3d ct = new Vector3d(mesh.DualVertexPos, f * 3);
             double r = 0;
@@ -2087,7 +2087,7 @@ namespace IsolineEditing
         /// </summary>
         private void SetParameters(int f)
         {
-            gc = LocalRadious(f);
+            gc = LocalRadius(f);
             HashSet<int> nb = Neighborhood(f, gc);
             Vector3d cn = new Vector3d(mesh.FaceNormal, f * 3);
             int v = nb.Count;

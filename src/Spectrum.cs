@@ -393,7 +393,7 @@ namespace IsolineEditing
             }
             return lines;
         }
-        private void CalcIsolineRadious(Isoline[][] lines)
+        private void CalcIsolineRadius(Isoline[][] lines)
         {
             for (int i = 0; i < lines.Length; i++)
             {
@@ -434,7 +434,7 @@ namespace IsolineEditing
                 isovalue = AssignUniformIsovalues(min, max, 50);
                 FaceRecord[][] records = LocateIsolines(spectrum[i], isovalue);
                 Isoline[][] rings = Convert2Isolines(records);
-                CalcIsolineRadious(rings);
+                CalcIsolineRadius(rings);
                 isolines[i] = rings;
 
                 #region record isocurves
